@@ -365,11 +365,7 @@ namespace SydeRel
                         return 0;
                 }
 
-                var app = new App();
-                app.InitializeComponent();
-                Loc.Apply(opt.Config.Language);
-                var win = new Views.MainWindow(opt);
-                return app.Run(win);
+                return RunWindow(opt);
             }
         }
 
@@ -607,6 +603,16 @@ namespace SydeRel
                 Hint = Loc.Get("Str.Temp.Hint"),
             }.ShowDialog();
             return 3;
+        }
+
+        // Mono cannot load a method that names a WPF type, so the window start stays out of Main.
+        private static int RunWindow(LaunchOptions opt)
+        {
+            var app = new App();
+            app.InitializeComponent();
+            Loc.Apply(opt.Config.Language);
+            var win = new Views.MainWindow(opt);
+            return app.Run(win);
         }
 
         // Start aus einem Sammelordner: in den eigenen Ordner umziehen und von dort neu starten.

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SydeRel
+{
+    public partial class App : Application
+    {
+    }
+}
