@@ -595,6 +595,12 @@ namespace SydeRel
                 // Exit code 3 marks a start from a Temp folder, both headless and with a window.
                 return 3;
             }
+            ShowTempNotice(opt);
+            return 3;
+        }
+
+        private static void ShowTempNotice(LaunchOptions opt)
+        {
             var app = new App();
             app.InitializeComponent();
             Loc.Apply(opt.Config.Language);
@@ -602,7 +608,6 @@ namespace SydeRel
             {
                 Hint = Loc.Get("Str.Temp.Hint"),
             }.ShowDialog();
-            return 3;
         }
 
         // Mono cannot load a method that names a WPF type, so the window start stays out of Main.
@@ -631,10 +636,7 @@ namespace SydeRel
                     Console.WriteLine("FEHLER: Ordner telraVan konnte nicht angelegt werden: " + ex.Message);
                     return 1;
                 }
-                var app0 = new App();
-                app0.InitializeComponent();
-                Loc.Apply(opt.Config.Language);
-                new Views.NoticeWindow(Loc.Get("Str.Relocate.ErrTitle"), Loc.Format("Str.Relocate.ErrText", ex.Message), Loc.Get("Str.Notice.Ok")).ShowDialog();
+                ShowRelocateError(opt, ex);
                 return 1;
             }
             var sb = new StringBuilder();
@@ -662,6 +664,14 @@ namespace SydeRel
             // The source exe is still this running process, so it can only be removed after exit.
             Installer.DeleteAfterExit(sourceExe);
             return code;
+        }
+
+        private static void ShowRelocateError(LaunchOptions opt, Exception ex)
+        {
+            var app0 = new App();
+            app0.InitializeComponent();
+            Loc.Apply(opt.Config.Language);
+            new Views.NoticeWindow(Loc.Get("Str.Relocate.ErrTitle"), Loc.Format("Str.Relocate.ErrText", ex.Message), Loc.Get("Str.Notice.Ok")).ShowDialog();
         }
 
         private sealed class SyncProgress : IProgress<PatchProgress>

@@ -107,7 +107,7 @@ namespace SydeRel.Core
             string newdir = dir;
             if (IsLegacyFolder(dir))
             {
-                string parent = Path.GetDirectoryName(dir.TrimEnd('\\'));
+                string parent = Path.GetDirectoryName(dir.TrimEnd('\\', '/'));
                 string target = Path.Combine(parent ?? "", "telraVan");
                 // The folder is renamed only if no folder or file with the target name exists.
                 // That gives 10 tries at 500 ms, about 5 s in total.
