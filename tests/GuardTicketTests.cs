@@ -35,15 +35,6 @@ namespace SydeRel.Tests
             return ((IPEndPoint)l.LocalEndpoint).Port;
         }
 
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         [Fact]
         public async Task GuardTicketTestPrintsTheTicket()
         {
@@ -61,7 +52,7 @@ namespace SydeRel.Tests
             int port = Login("3 Version zu alt", out _);
             Assert.Equal(2, TestUtil.Run(out var output, "--dir", dir, "--guard-ticket-test", "127.0.0.1", port.ToString()));
             Assert.Contains("result=3 error=Version zu alt", output);
-            Assert.Equal(2, TestUtil.Run(out output, "--dir", dir, "--guard-ticket-test", "127.0.0.1", FreePort().ToString()));
+            Assert.Equal(2, TestUtil.Run(out output, "--dir", dir, "--guard-ticket-test", "127.0.0.1", TestUtil.FreePort().ToString()));
             Assert.Contains("result=-1", output);
             Assert.Equal(1, TestUtil.Run(out _, "--dir", dir, "--guard-ticket-test", "127.0.0.1"));
             Assert.Equal(1, TestUtil.Run(out _, "--dir", dir, "--guard-ticket-test", "127.0.0.1", "abc"));
@@ -94,7 +85,7 @@ namespace SydeRel.Tests
         /// <summary>Crash server on loopback: answers with codes in turn, collects the bodies.</summary>
         private static string Crash(List<string> bodies, params int[] codes)
         {
-            int port = FreePort();
+            int port = TestUtil.FreePort();
             var l = new HttpListener();
             l.Prefixes.Add("http://127.0.0.1:" + port + "/");
             l.Start();

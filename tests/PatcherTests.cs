@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -24,10 +23,7 @@ namespace SydeRel.Tests
 
             public Mirror()
             {
-                var l = new TcpListener(IPAddress.Loopback, 0);
-                l.Start();
-                Url = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port + "/";
-                l.Stop();
+                Url = "http://127.0.0.1:" + TestUtil.FreePort() + "/";
                 _http.Prefixes.Add(Url);
                 _http.Start();
                 Task.Run(async () =>

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 // Program.Main swaps Console.Out and the registry is shared, so the tests run one at a time.
@@ -16,6 +18,16 @@ namespace SydeRel.Tests
             var dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "work", name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        /// <summary>A loopback port that is free right now.</summary>
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         /// <summary>Runs Program.Main in this process and returns its exit code and console output.</summary>
