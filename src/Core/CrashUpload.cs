@@ -63,9 +63,9 @@ namespace SydeRel.Core {
           if (!list.Any(x => String.Equals(x, d, StringComparison.OrdinalIgnoreCase))) list.Add(d);
         } catch { /* ungueltiger Pfad */ }
       }
-      // clientExe may contain a subfolder. If it is null, this resolves to baseDir itself, and the
+      // clientExe may contain a subfolder. If it is null or empty, this is baseDir itself, and the
       // next Add is dropped as a duplicate.
-      Add(Path.GetDirectoryName(Path.Combine(baseDir, clientExe ?? "")));
+      Add(String.IsNullOrEmpty(clientExe) ? baseDir : Path.GetDirectoryName(Path.Combine(baseDir, clientExe)));
       Add(baseDir);
       if (includeAppData) {
         String l = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
