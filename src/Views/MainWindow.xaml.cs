@@ -168,7 +168,6 @@ namespace SydeRel.Views
                     }
                     else
                     {
-                        Log("Guard-Ticket vom Logindienst " + _opt.Config.ServerHost + ":" + _opt.Config.ServerPort);
                         var r = await GuardTicket.LoginServer.FetchAsync(_opt.Config.ServerHost, _opt.Config.ServerPort,
                             GuardTicket.LauncherVersion, _cts.Token, Log);
                         ticket = r.Ok ? r.EnvValue : null;
