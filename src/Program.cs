@@ -38,13 +38,13 @@ namespace SydeRel
             if (args.Length > 0 && args[0].Equals("--migrate-finish", StringComparison.OrdinalIgnoreCase))
                 return RenametelraVan.Finish(args.Skip(1).ToArray(), opt.ExePath);
 
-            bool pf = false;
+            bool migrated = false;
             var sb = new StringBuilder();
-            string[] tw = null, ss = null;
-            string gl = null;
-            bool rs = false, ac = false, uninst = false, yes = false;
-            string[] st = null; // --guard-ticket-test
-            string[] cu = null; // --crash-upload-test [timeout-sek.] (nur 4Story)
+            string[] writeSettings = null, writeSound = null;
+            string gameLanguage = null;
+            bool readSound = false, applyCompat = false, uninst = false, yes = false;
+            string[] guardTicketTest = null; // --guard-ticket-test
+            string[] crashUploadTest = null; // --crash-upload-test [timeout-sek.] (nur 4Story)
             for (int i = 0; i < args.Length; i++)
             {
                 switch (args[i].ToLowerInvariant())
@@ -96,7 +96,7 @@ namespace SydeRel
                         uninst = true;
                         continue;
                     case "--migrated":
-                        pf = true;
+                        migrated = true;
                         continue;
                     case "--delete-file":
                         if (i + 1 < args.Length)
@@ -131,7 +131,7 @@ namespace SydeRel
                         {
                             if (i + 2 < args.Length)
                             {
-                                st = new[] { args[i + 1], args[i + 2] };
+                                guardTicketTest = new[] { args[i + 1], args[i + 2] };
                                 i += 2;
                             }
                             else
@@ -141,7 +141,7 @@ namespace SydeRel
                         }
                         else
                         {
-                            st = new string[0];
+                            guardTicketTest = new string[0];
                         }
                         continue;
                     case "--crash-upload-test":
@@ -149,34 +149,34 @@ namespace SydeRel
                         {
                             // The optional timeout is taken only when the next argument does not
                             // start with "--", and i then skips one or two values to match.
-                            cu = new[] { args[i + 1], i + 2 < args.Length && !args[i + 2].StartsWith("--") ? args[i + 2] : "" };
+                            crashUploadTest = new[] { args[i + 1], i + 2 < args.Length && !args[i + 2].StartsWith("--") ? args[i + 2] : "" };
                         }
                         else
                         {
                             return 1;
                         }
-                        i += cu[1].Length > 0 ? 2 : 1;
+                        i += crashUploadTest[1].Length > 0 ? 2 : 1;
                         continue;
                     case "--write-settings":
                         if (i + 3 < args.Length)
-                            tw = new[] { args[i + 1], args[i + 2], args[i + 3] };
+                            writeSettings = new[] { args[i + 1], args[i + 2], args[i + 3] };
                         // Three values are skipped here even when fewer follow, and in that case
-                        // tw stays null.
+                        // writeSettings stays null.
                         i += 3;
                         continue;
                     case "--write-sound":
                         if (i + 3 < args.Length)
-                            ss = new[] { args[i + 1], args[i + 2], args[i + 3] };
+                            writeSound = new[] { args[i + 1], args[i + 2], args[i + 3] };
                         i += 3;
                         continue;
                     case "--write-game-language":
-                        if (i + 1 < args.Length) gl = args[++i];
+                        if (i + 1 < args.Length) gameLanguage = args[++i];
                         continue;
                     case "--read-sound":
-                        rs = true;
+                        readSound = true;
                         continue;
                     case "--apply-compat":
-                        ac = true;
+                        applyCompat = true;
                         continue;
                 }
                 sb.Append(args[i]).Append(' ');
@@ -191,17 +191,17 @@ namespace SydeRel
 
             // The diagnostic tests run before the placement check, so they work from any folder,
             // even Temp.
-            if (st != null)
-                return RunGuardTicketTest(opt, st);
+            if (guardTicketTest != null)
+                return RunGuardTicketTest(opt, guardTicketTest);
 
-            if (cu != null)
-                return RunCrashUploadTest(opt, cu);
+            if (crashUploadTest != null)
+                return RunCrashUploadTest(opt, crashUploadTest);
 
             // Any of these switches skips placement, relocation and folder migration, so console
             // tools can act on a folder without moving the exe. --patch-only and --uninstall are
             // not listed, so they do go through placement, in headless mode.
             bool cli = opt.ExplicitDir || opt.ScreenshotPath != null ||
-                       tw != null || ss != null || gl != null || rs || ac;
+                       writeSettings != null || writeSound != null || gameLanguage != null || readSound || applyCompat;
             if (!cli)
             {
                 bool headless = opt.PatchOnly || uninst;
@@ -218,9 +218,9 @@ namespace SydeRel
                     // GUI starts always count. Patch-only runs count only with
                     // VELTEDOR_TEST_MIGRATE=1, and uninstall never does.
                     bool firstRun = !headless || (opt.PatchOnly && Environment.GetEnvironmentVariable("VELTEDOR_TEST_MIGRATE") == "1");
-                    // --migrated (pf) stops a migrated launcher from starting the migration a
+                    // --migrated stops a migrated launcher from starting the migration a
                     // second time.
-                    if (!pf && firstRun && RenametelraVan.Needed(opt.BaseDir, opt.ExePath) &&
+                    if (!migrated && firstRun && RenametelraVan.Needed(opt.BaseDir, opt.ExePath) &&
                         RenametelraVan.Start(opt.BaseDir, opt.ExePath, args, s => Log(opt.BaseDir, s)))
                         return 0; // der neue Launcher patcht jetzt aus dem umbenannten Ordner
                 }
@@ -229,8 +229,8 @@ namespace SydeRel
             // Aufraeum-Lauf nach einem Self-Update (entfernt das alte .old.exe)
             Patcher.CleanupOldLauncher(opt.ExePath);
             GameSettings.LanguageFromLocale(opt,
-                opt.ScreenshotPath == null && tw == null && ss == null && gl == null &&
-                !rs && !opt.PatchOnly && !uninst);
+                opt.ScreenshotPath == null && writeSettings == null && writeSound == null && gameLanguage == null &&
+                !readSound && !opt.PatchOnly && !uninst);
 
             // Uninstall runs before the mutex and needs --yes as well, because it removes the
             // whole base folder.
@@ -251,7 +251,7 @@ namespace SydeRel
                 catch (Exception ex) { Console.WriteLine("FEHLER: " + ex.Message); return 1; }
             }
 
-            if (ac)
+            if (applyCompat)
             {
                 if (!Brand.Is4Story) { Log(opt.BaseDir, "--apply-compat gibt es nur im 4Story-Launcher"); return 1; }
                 FourStory.PrepareStart(opt.BaseDir, Path.Combine(opt.BaseDir, opt.Config.ClientExe),
@@ -259,13 +259,13 @@ namespace SydeRel
                 return 0;
             }
 
-            if (gl != null)
+            if (gameLanguage != null)
             {
                 if (!Brand.Is4Story) { Log(opt.BaseDir, "--write-game-language gibt es nur im 4Story-Launcher"); return 1; }
                 try
                 {
                     var fs = GameSettings.Load4Story(opt);
-                    fs.GameLanguage = gl;
+                    fs.GameLanguage = gameLanguage;
                     fs.Save();
                     return 0;
                 }
@@ -275,29 +275,29 @@ namespace SydeRel
             // The 4Story branches come first and return, so the generic branches further down are
             // only reached for other brands. Example values: "1920x1080 window high" gives 1920 by
             // 1080, windowed because the mode does not start with "full".
-            if (tw != null && Brand.Is4Story)
+            if (writeSettings != null && Brand.Is4Story)
             {
                 try
                 {
-                    var wd = tw[0].ToLowerInvariant().Split('x');
+                    var size = writeSettings[0].ToLowerInvariant().Split('x');
                     GameSettings.Apply4Story(opt, GameSettings.Load4Story(opt),
-                        int.Parse(wd[0]), int.Parse(wd[1]), !tw[1].StartsWith("full", StringComparison.OrdinalIgnoreCase), tw[2].ToLowerInvariant(), null, null);
+                        int.Parse(size[0]), int.Parse(size[1]), !writeSettings[1].StartsWith("full", StringComparison.OrdinalIgnoreCase), writeSettings[2].ToLowerInvariant(), null, null);
                     return 0;
                 }
                 catch (Exception ex) { Log(opt.BaseDir, "--write-settings: " + ex); return 1; }
             }
-            if ((ss != null || rs) && Brand.Is4Story)
+            if ((writeSound != null || readSound) && Brand.Is4Story)
             {
                 try
                 {
                     var fs = GameSettings.Load4Story(opt);
-                    if (ss != null)
+                    if (writeSound != null)
                     {
                         GameSettings.ApplySound4Story(fs, new FourStorySound
                         {
-                            MusicPercent = int.Parse(ss[0], CultureInfo.InvariantCulture),
-                            EffectsPercent = int.Parse(ss[1], CultureInfo.InvariantCulture),
-                            Muted = ss[2].Equals("on", StringComparison.OrdinalIgnoreCase),
+                            MusicPercent = int.Parse(writeSound[0], CultureInfo.InvariantCulture),
+                            EffectsPercent = int.Parse(writeSound[1], CultureInfo.InvariantCulture),
+                            Muted = writeSound[2].Equals("on", StringComparison.OrdinalIgnoreCase),
                         });
                         fs.Save();
                         // Reading back what was just saved makes the log line that follows show
@@ -311,29 +311,29 @@ namespace SydeRel
                 }
                 catch (Exception ex) { Log(opt.BaseDir, "--write-sound/--read-sound: " + ex); return 1; }
             }
-            if (tw != null)
+            if (writeSettings != null)
             {
                 try
                 {
-                    var wd = tw[0].ToLowerInvariant().Split('x');
+                    var size = writeSettings[0].ToLowerInvariant().Split('x');
                     GameSettings.Apply(opt, GameConfig.Load(opt.BaseDir),
-                        int.Parse(wd[0]), int.Parse(wd[1]), !tw[1].StartsWith("full", StringComparison.OrdinalIgnoreCase), tw[2].ToLowerInvariant(), null);
+                        int.Parse(size[0]), int.Parse(size[1]), !writeSettings[1].StartsWith("full", StringComparison.OrdinalIgnoreCase), writeSettings[2].ToLowerInvariant(), null);
                     return 0;
                 }
                 catch (Exception ex) { Log(opt.BaseDir, "--write-settings: " + ex); return 1; }
             }
-            if (ss != null || rs)
+            if (writeSound != null || readSound)
             {
                 try
                 {
                     var gc = GameConfig.Load(opt.BaseDir);
-                    if (ss != null)
+                    if (writeSound != null)
                     {
                         GameSettings.ApplySound(opt, gc, new SoundSettings
                         {
-                            MusicPercent = int.Parse(ss[0], CultureInfo.InvariantCulture),
-                            VoiceLevel = int.Parse(ss[1], CultureInfo.InvariantCulture),
-                            Muted = ss[2].Equals("on", StringComparison.OrdinalIgnoreCase),
+                            MusicPercent = int.Parse(writeSound[0], CultureInfo.InvariantCulture),
+                            VoiceLevel = int.Parse(writeSound[1], CultureInfo.InvariantCulture),
+                            Muted = writeSound[2].Equals("on", StringComparison.OrdinalIgnoreCase),
                         });
                         gc.Save();
                     }
@@ -668,8 +668,8 @@ namespace SydeRel
 
         private static void ShowRelocateError(LaunchOptions opt, Exception ex)
         {
-            var app0 = new App();
-            app0.InitializeComponent();
+            var app = new App();
+            app.InitializeComponent();
             Loc.Apply(opt.Config.Language);
             new Views.NoticeWindow(Loc.Get("Str.Relocate.ErrTitle"), Loc.Format("Str.Relocate.ErrText", ex.Message), Loc.Get("Str.Notice.Ok")).ShowDialog();
         }
