@@ -35,7 +35,7 @@ namespace SydeRel
 
             // This is only recognised as the first argument, and it returns before any other
             // argument or the config is read.
-            if (args.Length > 0 && args[0].Equals("--migrate-finish", StringComparison.OrdinalIgnoreCase))
+            if (args.Length > 0 && args[0].Equals(RenametelraVan.FinishArg, StringComparison.OrdinalIgnoreCase))
                 return RenametelraVan.Finish(args.Skip(1).ToArray(), opt.ExePath);
 
             bool migrated = false;
@@ -95,7 +95,7 @@ namespace SydeRel
                     case "--uninstall":
                         uninst = true;
                         continue;
-                    case "--migrated":
+                    case RenametelraVan.MigratedArg:
                         migrated = true;
                         continue;
                     case "--delete-file":
@@ -354,7 +354,7 @@ namespace SydeRel
 
             // Passing true only grants ownership when the mutex is new. Screenshot runs and the
             // run after a self-update skip the single-instance check and always open a window.
-            using (var mutex = new Mutex(true, "Veltedor-4Story.SingleInstance", out bool createdNew))
+            using (var mutex = new Mutex(true, Brand.SingleInstanceName, out bool createdNew))
             {
                 if (!createdNew && opt.ScreenshotPath == null && !opt.AfterUpdate)
                 {
@@ -451,7 +451,7 @@ namespace SydeRel
             }
             else
                 Out("Guard-Ticket FEHLER: result=" + r.Result + " error=" + r.Error);
-            Console.WriteLine("VELTEDOR_GUARD_TICKET=" + r.EnvValue);
+            Console.WriteLine(GuardTicket.EnvName + "=" + r.EnvValue);
             // Exit code 2 means the login service refused or failed. VELTEDOR_GUARD_TICKET is
             // printed in both cases.
             return r.Ok ? 0 : 2;
@@ -523,7 +523,7 @@ namespace SydeRel
                 if (opt.DesktopShortcut && (res.Outcome == PatchOutcome.NoChange || res.Outcome == PatchOutcome.Updated))
                 {
                     Installer.MarkInstalled(opt.BaseDir, opt.ExePath, true);
-                    Out("Desktop-Verknuepfung angelegt: " + Path.Combine(Installer.DesktopDir, "telraVan.lnk"));
+                    Out("Desktop-Verknuepfung angelegt: " + Path.Combine(Installer.DesktopDir, Brand.ShortcutName));
                 }
                 // Exit codes are 0 for NoChange or Updated, 2 for Offline (and for missing mirrors
                 // above), and 1 for anything else.

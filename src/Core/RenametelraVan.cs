@@ -50,7 +50,7 @@ namespace SydeRel.Core
             if (!Applies) return false;
             if (IsLegacyExe(exePath)) return true;
             if (IsLegacyFolder(dir)
-                && !Directory.Exists(Path.Combine(Path.GetDirectoryName(dir.TrimEnd('\\', '/')) ?? "", "telraVan")))
+                && !Directory.Exists(Path.Combine(Path.GetDirectoryName(dir.TrimEnd('\\', '/')) ?? "", Brand.FolderName)))
                 return FolderAttempts(dir) < MaxFolderAttempts;
             return false;
         }
@@ -108,7 +108,7 @@ namespace SydeRel.Core
             if (IsLegacyFolder(dir))
             {
                 string parent = Path.GetDirectoryName(dir.TrimEnd('\\', '/'));
-                string target = Path.Combine(parent ?? "", "telraVan");
+                string target = Path.Combine(parent ?? "", Brand.FolderName);
                 // The folder is renamed only if no folder or file with the target name exists.
                 // That gives 10 tries at 500 ms, about 5 s in total.
                 if (parent != null && !Directory.Exists(target) && !File.Exists(target))
@@ -120,7 +120,7 @@ namespace SydeRel.Core
             }
 
             //EXE anlegen/ersetzen
-            string newexe = Path.Combine(newdir, "telraVan.exe");
+            string newexe = Path.Combine(newdir, Brand.InstalledExeName);
             // If the copy fails, the old EXE name is kept so that the restart still finds an
             // executable.
             try { File.Copy(selfExe, newexe, true); le("EXE: " + newexe); }
@@ -143,7 +143,7 @@ namespace SydeRel.Core
             try { Installer.ReplaceLegacyShortcuts(new[] { dir, newdir }, newexe, newdir, le); }
             catch (Exception ex) { le("Verknuepfungen: " + ex.Message); }
             if (!string.Equals(newdir, dir, StringComparison.OrdinalIgnoreCase))
-                try { CompatFlags.Remove(Path.Combine(dir, "TClient.exe")); } catch { }
+                try { CompatFlags.Remove(Path.Combine(dir, Brand.DefaultClientExe)); } catch { }
             try { Directory.CreateDirectory(Path.Combine(newdir, Patcher.DataDirName));
                   // The log is written before the restart, as UTF-8 without a BOM.
                   File.AppendAllText(Path.Combine(newdir, Patcher.DataDirName, "migrate.log"), string.Join(Environment.NewLine, log) + Environment.NewLine, new UTF8Encoding(false)); } catch { }
