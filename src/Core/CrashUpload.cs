@@ -213,8 +213,7 @@ namespace SydeRel.Core {
         }
       } catch (OperationCanceledException) {
       } catch (Exception e) {
-        String m = e.GetBaseException().Message;
-        log("Absturzberichte: Fehler " + m);
+        log("Absturzberichte: Fehler " + e.GetBaseException().Message);
       }
       return sent;
     }
