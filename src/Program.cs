@@ -542,7 +542,7 @@ namespace SydeRel
             try
             {
                 var full = Path.GetFullPath(file);
-                // eine schlampig eingetippte Stellungnahme darf nicht irgendeine Datei loeschen
+                // eine schlampig eingetippte Pfadangabe darf nicht irgendeine Datei loeschen
                 if (!Path.GetFileName(full).StartsWith("telraVan-migrate-", StringComparison.OrdinalIgnoreCase) ||
                     !full.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ||
                     !full.StartsWith(Path.GetFullPath(Path.GetTempPath()), StringComparison.OrdinalIgnoreCase))
