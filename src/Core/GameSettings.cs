@@ -41,19 +41,19 @@ namespace SydeRel.Core {
     internal void Load() {
       using (var k = Registry.CurrentUser.OpenSubKey(Key, false)) {
         if (k == null) return;
-        Width = Dw(k, "Width", Width);
-        Height = Dw(k, "Height", Height);
-        Windowed = Dw(k, "Windowed", 1) != 0;
-        Quality = Dw(k, "Quality", Quality);
-        MasterPercent = Dw(k, "MasterVolume", MasterPercent);
-        MusicPercent = Dw(k, "MusicVolume", MusicPercent);
-        EffectsPercent = Dw(k, "EffectsVolume", EffectsPercent);
-        Muted = Dw(k, "Mute", 0) != 0;
+        Width = ReadDword(k, "Width", Width);
+        Height = ReadDword(k, "Height", Height);
+        Windowed = ReadDword(k, "Windowed", 1) != 0;
+        Quality = ReadDword(k, "Quality", Quality);
+        MasterPercent = ReadDword(k, "MasterVolume", MasterPercent);
+        MusicPercent = ReadDword(k, "MusicVolume", MusicPercent);
+        EffectsPercent = ReadDword(k, "EffectsVolume", EffectsPercent);
+        Muted = ReadDword(k, "Mute", 0) != 0;
         GameLanguage = k.GetValue("Language", GameLanguage) as String ?? GameLanguage;
       }
     }
 
-    private static Int32 Dw(RegistryKey k, String name, Int32 def) {
+    private static Int32 ReadDword(RegistryKey k, String name, Int32 def) {
       return Convert.ToInt32(k.GetValue(name, def), CultureInfo.InvariantCulture);
     }
 
