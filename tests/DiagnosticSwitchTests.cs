@@ -13,7 +13,7 @@ using Xunit;
 
 namespace SydeRel.Tests
 {
-    public class GuardTicketTests
+    public class DiagnosticSwitchTests
     {
         /// <summary>Login service on loopback: reads one line into request and answers once.</summary>
         private static int Login(string answer, out Task<string> request)
